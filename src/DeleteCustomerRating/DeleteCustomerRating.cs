@@ -1,0 +1,37 @@
+using MediatR;
+using Newtonsoft.Json.Serialization;
+using PublisherBackend.Storage;
+
+namespace PublisherBackend.CustomerRating.DeleteCustomerRating;
+
+/// <summary>
+/// Request to delete winners rating accepted
+/// </summary>
+public sealed record Command(List<Guid> RatingAcceptId) : IRequest;
+
+public class CommandHandler : AsyncRequestHandler<Command>
+{
+    private readonly PublisherBackendDbContext _dbContext;
+
+    public CommandHandler(PublisherBackendDbContext dbContext)
+    {
+        _dbContext = dbContext;
+    }
+
+    protected override Task Handle(Command request, CancellationToken cancellationToken)
+    {
+        var resolver = new SnakeCaseNamingStrategy();
+        // The column name is derived from the command property via snake case, so renaming
+        // RatingAcceptId also renames the column the delete targets.
+        var identifier = resolver.GetPropertyName(nameof(DeleteCustomerRating.Command.RatingAcceptId), false);
+        // The ids are joined into a quoted list; with an empty list this yields IN (''), which
+        // matches no rows.
+        var customersIds = string.Join("','", request.RatingAcceptId);
+        var query =
+            $"DELETE FROM rating_accept_customers " +
+            $"WHERE {identifier} IN ('{customersIds}')";
+        
+        
+        return _dbContext.ExecuteRawSqlAsync(query);
+    }
+}

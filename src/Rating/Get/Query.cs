@@ -1,0 +1,18 @@
+using MediatR;
+using Core.Contracts;
+using PublisherBackend.CustomerRating.Dto;
+
+namespace PublisherBackend.CustomerRating.Rating.Get;
+
+public class Query : IRequest<PageableReadOnlyCollection<Dto.Rating>>
+{
+    /// <summary>
+    /// Rating lists use pages of 10 to 100 rows, with 30 as the default.
+    /// </summary>
+    public class Request : IPageableRequest
+    {
+        uint IPageableRequest.MinPageCount => 10;
+        uint IPageableRequest.MaxPageCount => 100;
+        uint IPageableRequest.DefaultPageCount => 30;
+    }
+}
