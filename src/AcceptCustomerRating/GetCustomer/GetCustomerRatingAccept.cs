@@ -1,3 +1,4 @@
+using Core.Exceptions;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using PublisherBackend.Storage;
@@ -22,6 +23,40 @@ public partial class QueryHandler : IRequestHandler<Query, CustomerRating>
     public QueryHandler(PublisherBackendDbContext dbContext)
     {
         _dbContext = dbContext!;
+    }
+
+    /// <summary>
+    /// The customer's stored row of the live rating period, shown by the rating's identifier type
+    /// and mask; without one, an unsaved row with the cashback of the rating's live campaigns in
+    /// the period.
+    /// </summary>
+    public async Task<CustomerRating> Handle(Query request, CancellationToken cancellationToken)
+    {
+        var ratingAccept = await _dbContext.RatingAccepts
+                               .AsNoTracking()
+                               .NotDeleted()
+                               .Include(x => x.Rating)
+                               .ThenInclude(x => x.RatingCampaigns.Where(c => c.DeletedAt == null))
+                               .FirstOrDefaultAsync(x => x.Id == request.RatingAcceptId && x.PublisherId == request.PublisherId,
+                                   cancellationToken)
+                           ?? throw new NotFoundException();
+        var rating = ratingAccept.Rating;
+
+        var customer = await _dbContext.RatingAcceptCustomers
+            .AsNoTracking()
+            .Include(x => x.CustomerRegistration)
+            .OrderBy(x => x.Range)
+            .FirstOrDefaultAsync(x => x.RatingAcceptId == request.RatingAcceptId && x.PublisherId == request.PublisherId &&
+                                      x.CustomerId == request.CustomerId, cancellationToken);
+        if (customer != null)
+        {
+            return new CustomerRating(customer,
+                GetRequiredCustomerIdType(rating.CustomerIdentifier, customer.CustomerRegistration!), rating.RegexMask);
+        }
+
+        var amount = await GetScansCashbackSum(rating.EntryDate, ratingAccept.StartedAt, ratingAccept.FinishedAt,
+            rating.RatingCampaigns.Select(x => x.CampaignId).ToList());
+        return new CustomerRating(ratingAccept.Id, request.CustomerId, amount, rating.RegexMask);
     }
 
     /// <summary>

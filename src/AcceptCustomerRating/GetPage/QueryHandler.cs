@@ -1,5 +1,6 @@
 using Core.Contracts;
 using Core.Exceptions;
+using MediatR;
 using Core.Storage.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
 using PublisherBackend.Storage;
@@ -7,8 +8,10 @@ using PublisherBackend.Storage.Models;
 
 namespace PublisherBackend.CustomerRating.AcceptCustomerRating.GetPage;
 
-public partial class QueryHandler
+public partial class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollection<CustomerRating>>
 {
+    private readonly PublisherBackendDbContext _dbContext;
+
     public QueryHandler(PublisherBackendDbContext dbContext)
     {
         _dbContext = dbContext;

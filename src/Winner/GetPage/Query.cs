@@ -9,6 +9,24 @@ namespace PublisherBackend.CustomerRating.Winner.GetPage;
 /// </summary>
 public class Query : IRequest<ResultElement<Dto.Winner>>, IPageableRequest
 {
+    public Guid WinnersListId { get; set; }
+
+    public Guid PublisherId { get; set; }
+
+    /// <summary>
+    /// Narrows the page to winners whose first name, id or masked id contains this text.
+    /// </summary>
+    public string? CustomerFirstNameOrCustomerIdContainsSubstring { get; set; }
+
+    /// <summary>
+    /// The asking customer, whose own place is returned beside the page.
+    /// </summary>
+    public string? CurrentCustomerId { get; set; }
+
+    public uint Page { get; set; }
+
+    public uint PageCount { get; set; }
+
     /// <summary>
     /// These values are read only through an IPageableRequest cast, as the lists handler does with
     /// As&lt;IPageableRequest&gt;().

@@ -13,7 +13,7 @@ using Core.Storage.EntityFrameworkCore;
 
 namespace PublisherBackend.CustomerRating.Winner.GetPage;
 
-public class QueryHandler
+public class QueryHandler : IRequestHandler<Query, ResultElement<Dto.Winner>>
 {
     private readonly PublisherBackendDbContext _dbContext;
     private readonly IMediator _mediator;

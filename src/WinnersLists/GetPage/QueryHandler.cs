@@ -3,14 +3,17 @@ using System.Threading;
 using System.Threading.Tasks;
 using Core.Contracts;
 using Core.Storage.EntityFrameworkCore;
+using MediatR;
 using PublisherBackend.CustomerRating.Dto;
 using PublisherBackend.Storage;
 using Microsoft.EntityFrameworkCore;
 
 namespace PublisherBackend.CustomerRating.WinnersLists.GetPage;
 
-public partial class QueryHandler
+public partial class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollection<WinnersList>>
 {
+    private readonly PublisherBackendDbContext _dbContext;
+
     public QueryHandler(PublisherBackendDbContext dbContext)
     {
         _dbContext = dbContext;

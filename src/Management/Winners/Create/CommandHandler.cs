@@ -11,7 +11,7 @@ using PublisherBackend.Storage.Models;
 
 namespace PublisherBackend.CustomerRating.Management.Winners.Create;
 
-public sealed class CommandHandler : IRequestHandler<Command, Winner>
+public sealed class CommandHandler : IRequestHandler<Command, Dto.Winner>
 {
     private readonly PublisherBackendDbContext _dbContext;
     private readonly IMediator _mediator;
@@ -25,7 +25,7 @@ public sealed class CommandHandler : IRequestHandler<Command, Winner>
     /// <summary>
     /// Adds one winner to a manual list and returns it together with the customer's first name.
     /// </summary>
-    public async Task<Winner> Handle(Command request, CancellationToken cancellationToken)
+    public async Task<Dto.Winner> Handle(Command request, CancellationToken cancellationToken)
     {
         // Validation runs before any lookup, so malformed requests fail without touching the list.
         await new Validator(_mediator, _dbContext).ValidateAndThrowAsync(request, cancellationToken);
@@ -73,6 +73,6 @@ public sealed class CommandHandler : IRequestHandler<Command, Winner>
         var customer = await _mediator.Send(new PublisherBackend.CustomerManagement.Contracts.GetCustomers.Query(request.PublisherId, new List<string> { request.CustomerId }, null), cancellationToken);
 
         var firstCustomer = customer.FirstOrDefault() ?? throw new NotFoundException();
-        return new Winner(entity, winnersListSettings, firstCustomer.FirstName, true);
+        return new Dto.Winner(entity, winnersListSettings, firstCustomer.FirstName, true);
     }
 }

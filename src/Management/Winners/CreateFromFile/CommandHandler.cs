@@ -51,7 +51,7 @@ public sealed class CommandHandler : IRequestHandler<Command, ExcelImportResult>
         var startRangeValue = await _dbContext
             .Winners
             .Where(x => x.PublisherId == request.PublisherId && x.WinnersListId == request.WinnersListId)
-            .MaxAsync(x => x.Range, cancellationToken) ?? 0;
+            .MaxAsync(x => (int?)x.Range, cancellationToken) ?? 0;
 
         var (importResult, newWinners) = await ParseExcel(request, startRangeValue, cancellationToken);
         // Any invalid row aborts the whole import, and an empty sheet saves nothing; the result

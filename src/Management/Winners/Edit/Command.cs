@@ -15,4 +15,4 @@ public sealed record Command(
     Guid? AfterId,
     long? CurrentValue,
     string PrizeName,
-    string Description) : IRequest<Winner>;
+    string Description) : IRequest<Dto.Winner>;

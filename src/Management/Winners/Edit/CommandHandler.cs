@@ -14,7 +14,7 @@ using PublisherBackend.Storage.Models;
 
 namespace PublisherBackend.CustomerRating.Management.Winners.Edit;
 
-public sealed class CommandHandler : IRequestHandler<Command, Winner>
+public sealed class CommandHandler : IRequestHandler<Command, Dto.Winner>
 {
     private PublisherBackendDbContext _dbContext;
     private IMediator _mediator;
@@ -25,7 +25,7 @@ public sealed class CommandHandler : IRequestHandler<Command, Winner>
         _mediator = mediator;
     }
 
-    public async Task<Winner> Handle(Command request, CancellationToken cancellationToken)
+    public async Task<Dto.Winner> Handle(Command request, CancellationToken cancellationToken)
     {
         // Read without tracking and only to find the list; the winner is loaded again, tracked,
         // after any reordering.
@@ -85,6 +85,6 @@ public sealed class CommandHandler : IRequestHandler<Command, Winner>
         var customer = (await _mediator.Send(new PublisherBackend.CustomerManagement.Contracts.GetCustomers.Query(request.PublisherId, [winner.CustomerId]),
             cancellationToken))?.FirstOrDefault();
 
-        return new Winner(winner, winnersList, customer?.FirstName, true);
+        return new Dto.Winner(winner, winnersList, customer?.FirstName, true);
     }
 }

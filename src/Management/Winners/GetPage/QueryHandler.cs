@@ -13,7 +13,7 @@ namespace PublisherBackend.CustomerRating.Management.Winners.GetPage;
 /// Returns one page of winners from a single winners list, ordered by Range, with each winner's
 /// first name taken from customer records.
 /// </summary>
-public sealed class QueryHandler
+public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollection<Dto.Winner>>
 {
     private readonly PublisherBackendDbContext _dbContext;
     private readonly IMediator _mediator;
