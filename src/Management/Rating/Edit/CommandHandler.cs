@@ -61,8 +61,9 @@ public class CommandHandler: IRequestHandler<Command, Dto.Rating>
         }
 
         // Reloaded to return only live children with campaign details, excluding rows deleted
-        // above.
+        // above; untracked, since the tracked rating still holds the rows deleted above.
         var model = await _dbContext.Ratings
+                        .AsNoTracking()
                         .Include(x => x.RatingAccepts.Where(a => a.DeletedAt == null))
                         .Include(x => x.RatingCampaigns.Where(r => r.DeletedAt == null))
                         .ThenInclude(x=>x.Campaign)
