@@ -26,7 +26,7 @@ public class RatingTests(HostFixture host)
     {
         var publisherId = Guid.NewGuid();
         var campaignId = await host.Campaign();
-        var period = new AcceptDate(Time(-10), Time(-1));
+        var period = new AcceptDate(DateTime.SpecifyKind(Time(-10), DateTimeKind.Unspecified), Time(-1));
 
         var rating = await host.Send(NewRating(publisherId, [campaignId], period));
 
