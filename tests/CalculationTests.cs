@@ -1,3 +1,4 @@
+using System.Globalization;
 using PublisherBackend.CustomerRating.Dto;
 using PublisherBackend.Storage.Models;
 using static PublisherBackend.CustomerRating.Tests.HostFixture;
@@ -53,6 +54,13 @@ public class CalculationTests(HostFixture host)
             customers.Add(await host.Customer(publisherId, "Customer"));
             await host.QrScan(publisherId, trackId, customers[^1], Time(-1.5), cashback, receiptDate.AddHours(1));
         }
+        // Matched by two track receipts and two track receipt items, each of cashback 1.
+        var matchedTwice = await host.Customer(publisherId, "Customer");
+        var receiptId = await host.QrScan(publisherId, trackId, matchedTwice, Time(-1.5), 1, Time(-3));
+        foreach (var table in new[] { "track_receipts", "track_receipt_items", "track_receipt_items" })
+        {
+            await host.Exec($"INSERT INTO {table} (id, publisher_id, track_id, receipt_id, cashback) VALUES ($1, $2, $3, $4, 1)", Guid.NewGuid(), publisherId, trackId, receiptId);
+        }
         var scanned = await host.Customer(publisherId, "Scanned");
         await host.Scan(publisherId, trackId, scanned, Time(-3), 50, Time(-1.5));
         var acceptId = Guid.NewGuid();
@@ -62,6 +70,7 @@ public class CalculationTests(HostFixture host)
         await host.Send(Calculate(EntryDateType.ScanDateTime, 10, true));
         var results = await host.Results(acceptId);
         Assert.Equal([1, 1, 2, 3], customers.Select(x => results[x].Range));
+        Assert.Equal((4, 4L), results[matchedTwice]);
         Assert.False(results.ContainsKey(scanned));
 
         await host.Send(Calculate(EntryDateType.ScanDateTime, 3, false));
@@ -73,5 +82,12 @@ public class CalculationTests(HostFixture host)
         results = await host.Results(acceptId);
         Assert.Equal(customers.Take(3).Append(scanned).Order(), results.Keys.Order());
         Assert.Equal((1, 50L), results[scanned]);
+
+        // Under a culture that writes the day first, on a day after the twelfth.
+        var march = new DateTime(2025, 3, 20, 12, 0, 0, DateTimeKind.Utc);
+        await host.QrScan(publisherId, trackId, scanned, march, 5);
+        CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+        await host.Send(new Calculation.Command([campaignId], acceptId, publisherId, march.AddDays(-5), march.AddDays(5), EntryDateType.ScanDateTime, 10, true));
+        Assert.Equal((1, 5L), Assert.Single(await host.Results(acceptId)).Value);
     }
 }

@@ -91,7 +91,7 @@ public sealed class HostFixture : IAsyncLifetime
     }
 
     /// <summary>
-    /// Now, to the second, as the raw SQL of the calculation writes times.
+    /// Now, to the second.
     /// </summary>
     public static DateTime Time(double days = 0)
     {
@@ -125,15 +125,16 @@ public sealed class HostFixture : IAsyncLifetime
     }
 
     /// <summary>
-    /// A QR scan of a receipt whose track earned the cashback.
+    /// A QR scan of a receipt whose track earned the cashback; gives the receipt's id.
     /// </summary>
-    public async Task QrScan(Guid publisherId, Guid trackId, string customerId, DateTime createdAt, long cashback, DateTime? receiptDate = null)
+    public async Task<Guid> QrScan(Guid publisherId, Guid trackId, string customerId, DateTime createdAt, long cashback, DateTime? receiptDate = null)
     {
         var receiptId = Guid.NewGuid();
         await Exec("INSERT INTO qr_scans (id, publisher_id, customer_id, receipt_id, receipt_date, created_at) VALUES ($1, $2, $3, $4, $5, $6)",
             Guid.NewGuid(), publisherId, customerId, receiptId, receiptDate ?? createdAt, createdAt);
         await Exec("INSERT INTO track_receipts (id, publisher_id, track_id, receipt_id, cashback) VALUES ($1, $2, $3, $4, $5)",
             Guid.NewGuid(), publisherId, trackId, receiptId, cashback);
+        return receiptId;
     }
 
     /// <summary>

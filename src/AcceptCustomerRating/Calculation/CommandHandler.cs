@@ -47,7 +47,7 @@ namespace PublisherBackend.CustomerRating.AcceptCustomerRating.Calculation
                 entryDateColumn = "receipt_date";
                 joinScansSql = $@"INNER JOIN (
                 SELECT id FROM documents 
-                WHERE '{request.StartedAt}' < documents.created_at AND documents.created_at < '{request.FinishedAt}') 
+                WHERE '{request.StartedAt:O}' < documents.created_at AND documents.created_at < '{request.FinishedAt:O}') 
                 AS d ON d.id = s.document_id";
                 advertisingCampaignsCashbackWhereScansSql = "";
             }
@@ -57,7 +57,7 @@ namespace PublisherBackend.CustomerRating.AcceptCustomerRating.Calculation
                 joinScansSql = "";
                 // Ends with AND because it is placed directly before the publisher condition in
                 // the second insert's WHERE clause.
-                advertisingCampaignsCashbackWhereScansSql = $"'{request.StartedAt}' < s.created_at AND s.created_at < '{request.FinishedAt}' AND ";
+                advertisingCampaignsCashbackWhereScansSql = $"'{request.StartedAt:O}' < s.created_at AND s.created_at < '{request.FinishedAt:O}' AND ";
             }
 
             #endregion
@@ -67,7 +67,10 @@ namespace PublisherBackend.CustomerRating.AcceptCustomerRating.Calculation
             // exclusive on both ends. Track rows deleted after the period end still count, so
             // later deletions do not change a closed period. Each insert ranks its own source
             // separately and keeps at most NumberOfCalculatedRows rows, so a customer found in
-            // both QR scans and scans can get two rows with independent ranks.
+            // both QR scans and scans can get two rows with independent ranks. Cashback is summed
+            // per receipt before the joins, so a receipt with several track receipt and item rows
+            // counts each row once. Times are written in the round-trip format, whatever the
+            // culture.
             var query = $@"
                 BEGIN;
                     DELETE FROM rating_accept_customers WHERE rating_accept_id='{request.RatingAcceptId}' AND publisher_id='{request.PublisherId}';
@@ -84,27 +87,29 @@ namespace PublisherBackend.CustomerRating.AcceptCustomerRating.Calculation
 
                     FROM qr_scans qr
                         LEFT JOIN (
-                            SELECT receipt_id, cashback as tr_cashback
+                            SELECT receipt_id, SUM(cashback) as tr_cashback
                             FROM track_receipts
                             INNER JOIN tracks ON tracks.id = track_receipts.track_id
                                 AND tracks.publisher_id = track_receipts.publisher_id
-                            WHERE (track_receipts.deleted_at is null OR '{request.FinishedAt}' < track_receipts.deleted_at)
+                            WHERE (track_receipts.deleted_at is null OR '{request.FinishedAt:O}' < track_receipts.deleted_at)
                                 AND ({whereCampaignIdSql})
-                                AND track_receipts.publisher_id = '{request.PublisherId}')
+                                AND track_receipts.publisher_id = '{request.PublisherId}'
+                            GROUP BY receipt_id)
                         AS tr ON tr.receipt_id = qr.receipt_id
 
                         LEFT JOIN (
-                            SELECT receipt_id, cashback as tri_cashback
+                            SELECT receipt_id, SUM(cashback) as tri_cashback
                             FROM track_receipt_items
                             INNER JOIN tracks ON tracks.id = track_receipt_items.track_id
                                 AND tracks.publisher_id = track_receipt_items.publisher_id
-                            WHERE (track_receipt_items.deleted_at is null OR '{request.FinishedAt}' < track_receipt_items.deleted_at)
+                            WHERE (track_receipt_items.deleted_at is null OR '{request.FinishedAt:O}' < track_receipt_items.deleted_at)
                                 AND ({whereCampaignIdSql})
-                                AND track_receipt_items.publisher_id = '{request.PublisherId}')
+                                AND track_receipt_items.publisher_id = '{request.PublisherId}'
+                            GROUP BY receipt_id)
                         AS tri ON tri.receipt_id = qr.receipt_id
 
-                        WHERE '{request.StartedAt}' < qr.{entryDateColumn}
-                              AND qr.{entryDateColumn} < '{request.FinishedAt}'
+                        WHERE '{request.StartedAt:O}' < qr.{entryDateColumn}
+                              AND qr.{entryDateColumn} < '{request.FinishedAt:O}'
                               AND qr.deleted_at is null
                               AND qr.publisher_id = '{request.PublisherId}'
                     GROUP BY qr.publisher_id, qr.customer_id
@@ -125,23 +130,25 @@ namespace PublisherBackend.CustomerRating.AcceptCustomerRating.Calculation
                         {joinScansSql}
 
                         LEFT JOIN (
-                            SELECT receipt_id, cashback as tr_cashback
+                            SELECT receipt_id, SUM(cashback) as tr_cashback
                             FROM track_receipts
                             INNER JOIN tracks ON tracks.id = track_receipts.track_id
                                 AND tracks.publisher_id = track_receipts.publisher_id
-                            WHERE (track_receipts.deleted_at is null OR '{request.FinishedAt}' < track_receipts.deleted_at)
+                            WHERE (track_receipts.deleted_at is null OR '{request.FinishedAt:O}' < track_receipts.deleted_at)
                                 AND ({whereCampaignIdSql})
-                                AND track_receipts.publisher_id = '{request.PublisherId}')
+                                AND track_receipts.publisher_id = '{request.PublisherId}'
+                            GROUP BY receipt_id)
                         AS tr ON tr.receipt_id = s.document_id
 
                         LEFT JOIN (
-                            SELECT receipt_id, cashback as tri_cashback
+                            SELECT receipt_id, SUM(cashback) as tri_cashback
                             FROM track_receipt_items
                             INNER JOIN tracks ON tracks.id = track_receipt_items.track_id
                                 AND tracks.publisher_id = track_receipt_items.publisher_id
-                            WHERE (track_receipt_items.deleted_at is null OR '{request.FinishedAt}' < track_receipt_items.deleted_at)
+                            WHERE (track_receipt_items.deleted_at is null OR '{request.FinishedAt:O}' < track_receipt_items.deleted_at)
                                 AND ({whereCampaignIdSql})
-                                AND track_receipt_items.publisher_id = '{request.PublisherId}')
+                                AND track_receipt_items.publisher_id = '{request.PublisherId}'
+                            GROUP BY receipt_id)
                         AS tri ON tri.receipt_id = s.document_id
 
                     WHERE {advertisingCampaignsCashbackWhereScansSql} s.publisher_id = '{request.PublisherId}'
