@@ -52,6 +52,7 @@ public class RatingTests(HostFixture host)
                      valid with { NumberOfLinesToShow = 1 },
                      valid with { NumberOfLinesToShow = 11 },
                      valid with { RegexMask = "(" },
+                     valid with { CustomerIdentifier = CustomerIdentifierType.CustomerId, RegexMask = "^.{8}([1-]+)+z" },
                      valid with { CampaignIds = [Guid.NewGuid()] },
                      valid with { AcceptDates = [new AcceptDate(Time(-1), Time(-1))] }
                  })
@@ -89,6 +90,9 @@ public class RatingTests(HostFixture host)
         Assert.Empty(await host.Results(gone.Id!.Value));
         await WaitFor(async () => (await host.Results(live.Id!.Value)).ContainsKey(customerId));
         Assert.Equal((1, 100L), (await host.Results(live.Id!.Value))[customerId]);
+        await Assert.ThrowsAsync<ValidationException>(() => host.Send(new Edit.Command(rating.Id, publisherId, new() { CampaignIds = null!, AcceptDates = [] })));
+        await host.Send(new Delete.Command(rating.Id, publisherId));
+        await Assert.ThrowsAsync<NotFoundException>(() => host.Send(new Edit.Command(rating.Id, publisherId, new() { AcceptDates = [] })));
     }
 
     [Fact]

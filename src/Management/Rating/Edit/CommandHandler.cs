@@ -30,9 +30,10 @@ public class CommandHandler: IRequestHandler<Command, Dto.Rating>
         // Validation runs before loading so an invalid request changes nothing.
         await new Validator(_dbContext).ValidateAndThrowAsync(request, cancellationToken);
 
-        // Only live accepts and campaigns are loaded, so soft-deleted ones are never compared or
-        // deleted again.
+        // Only a live rating with its live accepts and campaigns is loaded, so soft-deleted ones
+        // are never compared or deleted again, and a deleted rating is not found.
         var entity = await _dbContext.Ratings
+                         .NotDeleted()
                          .Include(x => x.RatingAccepts.Where(a => a.DeletedAt == null))
                          .Include(x => x.RatingCampaigns.Where(r => r.DeletedAt == null))
                          .FirstOrDefaultAsync(x => x.Id == request.Id && x.PublisherId == request.PublisherId, cancellationToken)

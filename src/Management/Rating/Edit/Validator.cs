@@ -56,12 +56,12 @@ public class Validator : AbstractValidator<Command>
             .IsInEnum();
         });
 
-        // The existence check runs only for a non-empty list; each id must belong to a campaign
-        // that is not soft-deleted.
+        // The list must be given; the existence check runs only for a non-empty list, and each id
+        // must belong to a campaign that is not soft-deleted.
         RuleFor(r => r.EditData.CampaignIds)
             .NotNull()
-            .When(x => x.EditData.CampaignIds.Any(), ApplyConditionTo.CurrentValidator)
             .Must(x => x.All(i => dbContext.Campaigns.NotDeleted().Select(c => c.Id).Contains(i)))
+            .When(x => x.EditData.CampaignIds.Any(), ApplyConditionTo.CurrentValidator)
             .WithMessage("invalid");
 
         // Each range needs a start strictly before its finish; equal instants are rejected.
