@@ -1,6 +1,8 @@
 using System.Text;
 using Core.Storage.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using PublisherBackend.Storage.Models;
 using RabbitMQ.Client;
@@ -39,20 +41,36 @@ public class BalanceTests(HostFixture host)
         var (publisherId, listId) = await BalanceList();
         var (ann, bob) = (await host.Customer(publisherId, "Ann", "ann@mail.ru"), await host.Customer(publisherId, "Bob", "bob@mail.ru"));
 
-        SendFromOutside(new BalanceUpdated(publisherId, ann, "RUB", 500, DateTime.UtcNow));
+        var balanceTime = DateTime.UtcNow.AddSeconds(-2);
+        SendFromOutside(new BalanceUpdated(publisherId, ann, "RUB", 500, balanceTime));
         await WaitFor(async () => (await Live(listId)).Count == 1);
         await WaitFor(() => Task.FromResult(host.PostedEvents.Any(x =>
             x.StartsWith("POST /v4/events ") && x.Contains(listId.ToString()) && x.Contains("\"TotalCurrentValue\":500"))));
         Assert.Equal((ann, 500L, "**n@mail.ru"), (await Live(listId)).Select(x => (x.CustomerId, x.CurrentValue!.Value, x.MaskedCustomerId)).Single());
 
         SendFromOutside(new BalanceUpdated(publisherId, ann, "RUB", 100, Time(-1)));
+        SendFromOutside(new BalanceUpdated(publisherId, ann, "RUB", 700, balanceTime.AddSeconds(1)));
         SendFromOutside(new BalanceUpdated(publisherId, bob, "RUB", 300, DateTime.UtcNow));
         await WaitFor(async () => (await Live(listId)).Count == 2);
-        Assert.Equal([(ann, 500L, 1), (bob, 300L, 2)], (await Live(listId)).Select(x => (x.CustomerId, x.CurrentValue!.Value, x.Range)));
+        Assert.Equal([(ann, 700L, 1), (bob, 300L, 2)], (await Live(listId)).Select(x => (x.CustomerId, x.CurrentValue!.Value, x.Range)));
 
         SendFromOutside(new BalanceUpdated(publisherId, ann, "RUB", 0, DateTime.UtcNow));
         await WaitFor(async () => (await Live(listId)).Count == 1);
         Assert.Equal((bob, 1), (await Live(listId)).Select(x => (x.CustomerId, x.Range)).Single());
+
+        // A failed post of the total leaves the next list of the currency still kept.
+        var (otherPublisherId, otherListId) = await BalanceList();
+        var copyId = await host.Db(async db =>
+        {
+            var copy = await db.WinnersLists.AsNoTracking().SingleAsync(x => x.Id == otherListId);
+            copy.Id = Guid.NewGuid();
+            db.WinnersLists.Add(copy);
+            await db.SaveChangesAsync();
+            return copy.Id;
+        });
+        host.Host.Services.GetRequiredService<IConfiguration>()[$"ConfigHub:{otherPublisherId}:eventsApiBaseUrl"] = "http://localhost:1/";
+        SendFromOutside(new BalanceUpdated(otherPublisherId, await host.Customer(otherPublisherId, "Eve", "eve@mail.ru"), "RUB", 50, DateTime.UtcNow));
+        await WaitFor(async () => (await Live(otherListId)).Count == 1 && (await Live(copyId)).Count == 1);
     }
 
     [Fact]

@@ -38,7 +38,7 @@ public class EventHandler(PublisherBackendDbContext dbContext,
             .ToListAsync();
 
         // One timestamp is shared by every list touched by this notification, so all affected
-        // entries get the same UpdatedAt.
+        // entries get the same creation and deletion time.
         var updatedAt = DateTime.UtcNow;
 
         foreach (var list in lists)
@@ -52,6 +52,7 @@ public class EventHandler(PublisherBackendDbContext dbContext,
             // Each list gets its own transaction, so a failure on one list leaves the others'
             // changes in place.
             await using var transaction = await dbContext.Database.BeginTransactionAsync();
+            var committed = false;
 
             try
             {
@@ -63,8 +64,8 @@ public class EventHandler(PublisherBackendDbContext dbContext,
 
                 if (winner != null)
                 {
-                    // UpdatedAt holds the processing time, not the balance time, so an equal or
-                    // later stored value counts as stale and the notification is skipped.
+                    // UpdatedAt holds the time of the last balance applied, so a balance of an
+                    // equal or earlier time counts as stale and the notification is skipped.
                     if (winner.UpdatedAt >= notification.UpdatedAt)
                     {
                         logger.LogError("Customer {CustomerId} balance {CustomerBalanceCurrency} {CustomerBalanceUpdatedAt} is to old to update. Winner last update {WinnerLastUpdate}",
@@ -76,7 +77,7 @@ public class EventHandler(PublisherBackendDbContext dbContext,
                     }
 
                     winner.CurrentValue = notification.Value;
-                    winner.UpdatedAt = updatedAt;
+                    winner.UpdatedAt = notification.UpdatedAt;
 
                     // A balance below 1 keeps the new value but soft-deletes the entry, removing
                     // it from the leaderboard.
@@ -111,7 +112,7 @@ public class EventHandler(PublisherBackendDbContext dbContext,
                             CustomerId = notification.CustomerId,
                             MaskedCustomerId = maskedCustomerIdResult.Value.MatchCustomerId(list.RegexMask),
                             CreatedAt = updatedAt,
-                            UpdatedAt = updatedAt
+                            UpdatedAt = notification.UpdatedAt
                         };
 
                         dbContext.Winners.Add(newWinner);
@@ -125,6 +126,7 @@ public class EventHandler(PublisherBackendDbContext dbContext,
                 await dbContext.RecalculateRanks(notification.PublisherId, list.Id);
 
                 await transaction.CommitAsync();
+                committed = true;
             
                 // The total is read after commit and counts only non-deleted entries that have a
                 // value. For example, values 5, 3 and a deleted 2 give 8.
@@ -155,7 +157,14 @@ public class EventHandler(PublisherBackendDbContext dbContext,
             }
             catch (Exception exception)
             {
-                await transaction.RollbackAsync();
+                // After the commit only the total failed; the saved changes stay.
+                if (!committed)
+                {
+                    await transaction.RollbackAsync();
+                }
+
+                // What failed to save is not retried with the next list.
+                dbContext.ChangeTracker.Clear();
 
                 logger.LogError("Can't update winners for winners list {WinnersListId}. {Error}", list.Id, exception.Message);
             }
