@@ -141,6 +141,8 @@ public class WinnersTests(HostFixture host)
         Assert.Equal(("Bob", 2), (found.CurrentWinner!.FirstName, found.CurrentWinner.Range));
         Assert.IsType<EmptyWinner>(placeholder);
         Assert.Equal(("Carol", "**rol@mail.ru"), (placeholder.FirstName, placeholder.MaskedCustomerId));
+        await host.Send(new Winners.DeleteBulk.Command(listId, [(await Stored(listId))[1].Id], publisherId));
+        Assert.IsType<EmptyWinner>((await host.Send(new PublicPage.Query { WinnersListId = listId, PublisherId = publisherId, CurrentCustomerId = customers[1] })).CurrentWinner);
         await host.Send(new EditList.Command(listId, publisherId, "List", false, true, false, true, true));
         await Assert.ThrowsAsync<NotFoundException>(() => host.Send(new PublicPage.Query { WinnersListId = listId, PublisherId = publisherId }));
     }

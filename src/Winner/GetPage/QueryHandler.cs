@@ -87,7 +87,7 @@ public class QueryHandler : IRequestHandler<Query, ResultElement<Dto.Winner>>
 
         if (displayCurrentWinner)
         {
-            var dbWinner = await _dbContext.Winners.FirstOrDefaultAsync(x => x.WinnersListId == request.WinnersListId && x.PublisherId == request.PublisherId && x.CustomerId == request.CurrentCustomerId, cancellationToken);
+            var dbWinner = await _dbContext.Winners.NotDeleted().FirstOrDefaultAsync(x => x.WinnersListId == request.WinnersListId && x.PublisherId == request.PublisherId && x.CustomerId == request.CurrentCustomerId, cancellationToken);
 
             var currentCustomerManagement = customersInfos?.FirstOrDefault(i => i.CustomerId == request.CurrentCustomerId);
             
