@@ -24,8 +24,13 @@ public class CommandHandler : AsyncRequestHandler<Command>
         // The column name is derived from the command property via snake case, so renaming
         // RatingAcceptId also renames the column the delete targets.
         var identifier = resolver.GetPropertyName(nameof(DeleteCustomerRating.Command.RatingAcceptId), false);
-        // The ids are joined into a quoted list; with an empty list this yields IN (''), which
-        // matches no rows.
+        // The ids are joined into a quoted list; an empty list deletes nothing, since IN ('') is
+        // no uuid.
+        if (request.RatingAcceptId.Count == 0)
+        {
+            return Task.CompletedTask;
+        }
+
         var customersIds = string.Join("','", request.RatingAcceptId);
         var query =
             $"DELETE FROM rating_accept_customers " +

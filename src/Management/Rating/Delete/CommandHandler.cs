@@ -24,10 +24,11 @@ public class CommandHandler : AsyncRequestHandler<Command>
     /// </summary>
     protected override async Task Handle(Command request, CancellationToken cancellationToken)
     {
-        // Already deleted ratings are filtered out, so a repeat delete throws NotFoundException.
+        // Already deleted ratings are filtered out, so a repeat delete throws NotFoundException;
+        // accepts and campaigns deleted earlier keep their time and are not cleaned up again.
         DbRating? dbRating = await _dbContext.Ratings.NotDeleted()
-            .Include(x => x.RatingAccepts)
-            .Include(x => x.RatingCampaigns).FirstOrDefaultAsync(x => x.Id == request.RatingId && x.PublisherId == request.PublisherId, cancellationToken);
+            .Include(x => x.RatingAccepts.Where(a => a.DeletedAt == null))
+            .Include(x => x.RatingCampaigns.Where(r => r.DeletedAt == null)).FirstOrDefaultAsync(x => x.Id == request.RatingId && x.PublisherId == request.PublisherId, cancellationToken);
 
         DbRating entity = dbRating ?? throw new NotFoundException();
 

@@ -30,8 +30,9 @@ public sealed class CommandHandler : IRequestHandler<Command, Dto.Winner>
         // Validation runs before any lookup, so malformed requests fail without touching the list.
         await new Validator(_mediator, _dbContext).ValidateAndThrowAsync(request, cancellationToken);
   
-        // Unlike the file import, this lookup does not filter out soft-deleted lists.
+        // Like the file import, soft-deleted lists are treated as missing.
         var winnersListSettings = await _dbContext.WinnersLists
+            .NotDeleted()
             .FirstOrDefaultAsync(x => x.PublisherId == request.PublisherId && x.Id == request.WinnersListId, cancellationToken)
             ?? throw new NotFoundException();
 

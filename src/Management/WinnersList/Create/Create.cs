@@ -1,6 +1,7 @@
 using FluentValidation;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PublisherBackend.CustomerRating.Dto;
 using PublisherBackend.Storage;
@@ -94,13 +95,15 @@ public class Validator : AbstractValidator<Command>
             {
                 var listCurrency = x.ToObject<AutomaticBasedOnBalanceProperties>()!.Currency;
 
-                // The currency is matched as a substring of the stored properties text, not as a
-                // parsed field. Deleted lists are excluded, so a currency can be reused after its
-                // list is deleted.
-                return !await dbContext.WinnersLists.NotDeleted()
-                    .AnyAsync(x => x.PublisherId == request.PublisherId && 
+                // The currency text narrows the stored properties, then the parsed field must match.
+                // Deleted lists are excluded, so a currency can be reused after its list is deleted.
+                return !(await dbContext.WinnersLists.NotDeleted()
+                    .Where(x => x.PublisherId == request.PublisherId && 
                                    x.Type == request.Type &&
-                                   EF.Functions.Like(x.Properties, $"%{listCurrency}%"));
+                                   EF.Functions.Like(x.Properties, $"%{listCurrency}%"))
+                    .Select(x => x.Properties)
+                    .ToListAsync(ct))
+                    .Any(x => JsonConvert.DeserializeObject<AutomaticBasedOnBalanceProperties>(x)!.Currency == listCurrency);
             }
 
             return true;
