@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using PublisherBackend.CustomerRating.Management.WinnersList;
 using PublisherBackend.Storage.Models;
 
 namespace PublisherBackend.CustomerRating.Dto;
@@ -46,7 +47,7 @@ public class Winner
         Description = list.DisplayWinnerPrizeDescription ? entity.Description : null;
         // Currency is read from the list's JSON properties only for balance-based lists that show
         // values; otherwise null.
-        Currency = list.Type == "AutomaticBasedOnBalance" && list.DisplayWinnerCurrentValue
+        Currency = list.Type == WinnerListType.AutomaticBasedOnBalance && list.DisplayWinnerCurrentValue
             ? JsonConvert.DeserializeObject<AutomaticBasedOnBalanceProperties>(list.Properties)?.Currency
             : null;
         CreatedAt = entity.CreatedAt;

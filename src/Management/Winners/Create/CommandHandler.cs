@@ -6,6 +6,7 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using PublisherBackend.CustomerManagement.Contracts.GetCustomers;
 using PublisherBackend.CustomerRating.Management.Winners.Helpers;
+using PublisherBackend.CustomerRating.Management.WinnersList;
 using PublisherBackend.Storage;
 using PublisherBackend.Storage.Models;
 
@@ -36,7 +37,7 @@ public sealed class CommandHandler : IRequestHandler<Command, Dto.Winner>
             .FirstOrDefaultAsync(x => x.PublisherId == request.PublisherId && x.Id == request.WinnersListId, cancellationToken)
             ?? throw new NotFoundException();
 
-        if (winnersListSettings.Type != "Manual")
+        if (winnersListSettings.Type != WinnerListType.Manual)
         {
             throw new ValidationException(new List<FluentValidation.Results.ValidationFailure> { new("@", "notSupported") });
         }

@@ -4,6 +4,7 @@ using Core.Exceptions;
 using Core.Storage.EntityFrameworkCore;
 using PublisherBackend.CustomerManagement.Contracts.GetCustomers;
 using PublisherBackend.CustomerRating.Management.Winners.Helpers;
+using PublisherBackend.CustomerRating.Management.WinnersList;
 using PublisherBackend.Storage;
 using PublisherBackend.Storage.Models;
 using FluentValidation;
@@ -42,7 +43,7 @@ public sealed class CommandHandler : IRequestHandler<Command, ExcelImportResult>
 
         // Only manually kept lists accept imported winners; other list types are rejected as
         // blocked.
-        if (winnersListSettings.Type != "Manual")
+        if (winnersListSettings.Type != WinnerListType.Manual)
         {
             throw new ValidationException(new List<ValidationFailure> { new("@", "isBlocked") });
         }

@@ -9,6 +9,7 @@ using Microsoft.EntityFrameworkCore;
 using PublisherBackend.CustomerManagement.Contracts.GetCustomers;
 using PublisherBackend.CustomerRating.Dto;
 using PublisherBackend.CustomerRating.Management.Winners.UpdateRang;
+using PublisherBackend.CustomerRating.Management.WinnersList;
 using PublisherBackend.Storage;
 using PublisherBackend.Storage.Models;
 
@@ -42,7 +43,7 @@ public sealed class CommandHandler : IRequestHandler<Command, Dto.Winner>
 
         var winnersList = list;
         // Only manually managed lists can be edited; any other list type is rejected as blocked.
-        if (winnersList.Type != "Manual")
+        if (winnersList.Type != WinnerListType.Manual)
         {
             throw new ValidationException(
             [

@@ -91,7 +91,7 @@ public class Validator : AbstractValidator<Command>
         {
             // Only balance-based lists are limited, to one per currency for each publisher. Other
             // types skip the lookup.
-            if (request.Type is "AutomaticBasedOnBalance")
+            if (request.Type is WinnerListType.AutomaticBasedOnBalance)
             {
                 var listCurrency = x.ToObject<AutomaticBasedOnBalanceProperties>()!.Currency;
 

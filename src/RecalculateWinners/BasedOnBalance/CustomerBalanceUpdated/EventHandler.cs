@@ -9,6 +9,7 @@ using PublisherBackend.ConfigHub.Client;
 using PublisherBackend.CustomerManagement.Events.Balance.CustomerBalanceUpdated;
 using PublisherBackend.CustomerRating.Management.Winners.Helpers;
 using PublisherBackend.CustomerRating.Management.Winners.RetrievePublicCustomerId;
+using PublisherBackend.CustomerRating.Management.WinnersList;
 using PublisherBackend.Scenarios.Events;
 using PublisherBackend.Storage;
 using PublisherBackend.Storage.Models;
@@ -33,7 +34,7 @@ public class EventHandler(PublisherBackendDbContext dbContext,
             .AsNoTracking()
             .Where(x => x.PublisherId == notification.PublisherId 
                         && x.IsActive 
-                        && x.Type == "AutomaticBasedOnBalance" 
+                        && x.Type == WinnerListType.AutomaticBasedOnBalance 
                         && Functions.Like(x.Properties, $"%{notification.Currency}%"))
             .ToListAsync();
 

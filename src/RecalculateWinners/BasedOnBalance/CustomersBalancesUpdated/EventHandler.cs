@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using PublisherBackend.CustomerManagement.Events.Balance.CustomersBalancesUpdated;
+using PublisherBackend.CustomerRating.Management.WinnersList;
 using PublisherBackend.Storage;
 using PublisherBackend.Storage.Models;
 using Core.RabbitMqTransport;
@@ -29,7 +30,7 @@ public class EventHandler : IBusConsumer<EventIn>
                                                  .AsNoTracking()
                                                  .NotDeleted()
                                                  .Where(x => x.PublisherId == notification.PublisherId &&
-                                                             x.Type == "AutomaticBasedOnBalance" &&
+                                                             x.Type == WinnerListType.AutomaticBasedOnBalance &&
                                                              x.IsActive)
                                                  .ToListAsync();
 
