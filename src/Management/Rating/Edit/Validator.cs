@@ -62,12 +62,12 @@ public class Validator : AbstractValidator<Command>
             .NotNull()
             .Must(x => x.All(i => dbContext.Campaigns.NotDeleted().Select(c => c.Id).Contains(i)))
             .When(x => x.EditData.CampaignIds.Any(), ApplyConditionTo.CurrentValidator)
-            .WithMessage("invalid");
+            .WithMessage(Constants.ErrorCodes.InvalidValue);
 
         // Each range needs a start strictly before its finish; equal instants are rejected.
         RuleFor(r => r.EditData.AcceptDates)
             .NotNull()
-            .ForEach(x => x.Must(y => y.StartedAt < y.FinishedAt).WithMessage("invalid"));
+            .ForEach(x => x.Must(y => y.StartedAt < y.FinishedAt).WithMessage(Constants.ErrorCodes.InvalidValue));
     }
 
     private async Task<bool> CheckRegularExpressionAsync(Command requst, PublisherBackendDbContext dbContext, CancellationToken ct)

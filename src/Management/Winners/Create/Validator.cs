@@ -14,7 +14,7 @@ public class Validator : AbstractValidator<Command>
 {
     public Validator(IMediator mediator, PublisherBackendDbContext dbContext)
     {
-        RuleFor(r => r.CustomerId).NotEmpty().WithMessage("missing").MustAsync(async (request, id, ct) =>
+        RuleFor(r => r.CustomerId).NotEmpty().WithMessage(Constants.ErrorCodes.MissingField).MustAsync(async (request, id, ct) =>
         {
             var isCustomerExist = await mediator.Send(new Query(new List<string>
             {
@@ -26,6 +26,6 @@ public class Validator : AbstractValidator<Command>
         // Only non-deleted winners count, so a place freed by deletion can be reused.
         RuleFor(r => r.Range).MustAsync(async (request, range, ct) =>
             !await dbContext.Winners.NotDeleted().AnyAsync(x => x.Range == range && x.PublisherId == request.PublisherId && x.WinnersListId == request.WinnersListId, ct)
-        ).WithMessage("invalid");
+        ).WithMessage(Constants.ErrorCodes.InvalidValue);
     }
 }

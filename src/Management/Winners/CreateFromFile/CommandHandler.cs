@@ -143,7 +143,7 @@ public sealed class CommandHandler : IRequestHandler<Command, ExcelImportResult>
             // row.
             if (!await _mediator.Send(new PublisherBackend.CustomerManagement.Contracts.CheckCustomersExist.Query(new List<string> {row.CustomerId}, request.PublisherId), cancellationToken))
             {
-                result.Errors.Add(rowIndex, new Dictionary<string, string[]>{{ "CustomerId", new [] {"invalid"} }});
+                result.Errors.Add(rowIndex, new Dictionary<string, string[]>{{ "CustomerId", new [] {Constants.ErrorCodes.InvalidValue} }});
             }
             resultTotalCount++;
             var now = DateTime.UtcNow;

@@ -62,7 +62,7 @@ public sealed class CommandHandler : IRequestHandler<Command, Dto.Winner>
                 {
                     throw new ValidationException(
                     [
-                        new FluentValidation.Results.ValidationFailure("@", "invalid")
+                        new FluentValidation.Results.ValidationFailure("@", Constants.ErrorCodes.InvalidValue)
                     ]);
                 }
             }

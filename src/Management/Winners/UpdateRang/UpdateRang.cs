@@ -88,6 +88,6 @@ public class Validator : AbstractValidator<Command>
         // Both ids are compared together, so setting neither or both fails with a single message.
         this.RuleFor(r => new { r.AfterId, r.BeforeId })
             .Must(r => r.AfterId.HasValue != r.BeforeId.HasValue)
-            .WithMessage("invalid");
+            .WithMessage(Constants.ErrorCodes.InvalidValue);
     }
 }

@@ -78,15 +78,15 @@ public class Validator : AbstractValidator<Command>
         // already checked for this type.
         this.CascadeMode = CascadeMode.Stop;
 
-        this.RuleFor(r => r.Name).NotEmpty().WithMessage("missing");
+        this.RuleFor(r => r.Name).NotEmpty().WithMessage(Constants.ErrorCodes.MissingField);
         this.RuleFor(r => r.CustomerIdentifier).IsInEnum();
 
-        this.RuleFor(x => x.Type).NotEmpty().WithMessage("missing")
-            .Must(x => WinnerListType.Types.Contains(x)).WithMessage("invalid");
+        this.RuleFor(x => x.Type).NotEmpty().WithMessage(Constants.ErrorCodes.MissingField)
+            .Must(x => WinnerListType.Types.Contains(x)).WithMessage(Constants.ErrorCodes.InvalidValue);
 
         this.RuleFor(x => x.Properties)
             .Must((request, x) => Helper.CheckProperties(request.Type, x))
-            .WithMessage("invalid")
+            .WithMessage(Constants.ErrorCodes.InvalidValue)
             .MustAsync(async (request, x, ct) =>
         {
             // Only balance-based lists are limited, to one per currency for each publisher. Other
