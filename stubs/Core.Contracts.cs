@@ -29,11 +29,6 @@ public static class PageableRequestExtensions
         var pageCount = request.PageCount == 0 ? request.DefaultPageCount : request.PageCount;
         return (request.Page, Math.Clamp(pageCount, request.MinPageCount, request.MaxPageCount));
     }
-
-    /// <summary>
-    /// Views the value as one of the types it implements.
-    /// </summary>
-    public static T As<T>(this object value) => (T)value;
 }
 
 public interface IReadOnlyCollectionDto<T>

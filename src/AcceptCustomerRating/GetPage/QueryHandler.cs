@@ -48,7 +48,7 @@ public partial class QueryHandler : IRequestHandler<Query, PageableReadOnlyColle
         var count = await ratingAcceptCustomersQuery.CountAsync(cancellationToken);
         // Page and size come from the request's normalized paging values, so the bounds of the
         // request type apply before Skip and Take.
-        var (page, pageCount) = request.As<IPageableRequest>().GetNormalizedValues();
+        var (page, pageCount) = request.GetNormalizedValues();
         ratingAcceptCustomersQuery = ratingAcceptCustomersQuery
             .Skip((int)(page * pageCount))
             .Take(CalculateTakeCount((int)page, (int)pageCount, ratingAccept.Rating.NumberOfLinesToShow));

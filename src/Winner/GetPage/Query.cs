@@ -28,8 +28,7 @@ public class Query : IRequest<ResultElement<Dto.Winner>>, IPageableRequest
     public uint PageCount { get; set; }
 
     /// <summary>
-    /// These values are read only through an IPageableRequest cast, as the lists handler does with
-    /// As&lt;IPageableRequest&gt;().
+    /// These values are read only through IPageableRequest, when the handler normalizes the paging.
     /// </summary>
     uint IPageableRequest.MinPageCount { get; } = 10;
 

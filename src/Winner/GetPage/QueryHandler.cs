@@ -60,10 +60,10 @@ public class QueryHandler : IRequestHandler<Query, ResultElement<Dto.Winner>>
         // filtered matches and not the size of the page.
         var totalCount = await commonQuery.CountAsync(cancellationToken);
 
-        var (x, y) = ((IPageableRequest)request).GetNormalizedValues();
+        var (page, pageCount) = request.GetNormalizedValues();
         // Page number times page size gives the rows to skip; page 2 with size 30 skips 60 rows
         // and takes rows 61 to 90.
-        commonQuery = commonQuery.Skip((int)x * (int)y).Take((int)y);
+        commonQuery = commonQuery.Skip((int)page * (int)pageCount).Take((int)pageCount);
 
         var winners = await commonQuery.ToListAsync(cancellationToken);
 

@@ -50,7 +50,7 @@ public partial class QueryHandler : IRequestHandler<Query, PageableReadOnlyColle
         // The total is counted on the filtered, sorted query before Skip/Take, so it reports all
         // matching lists, not just this page.
         var totalCount = await query.CountAsync(cancellationToken);
-        var (page, count) = request.As<IPageableRequest>().GetNormalizedValues();
+        var (page, count) = request.GetNormalizedValues();
         // Page is zero-based: page 2 with count 30 skips 60 rows and takes the next 30.
         query = query.Skip((int)(page * count)).Take((int)count);
         return new PageableReadOnlyCollection<WinnersList>

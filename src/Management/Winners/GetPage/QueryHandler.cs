@@ -50,7 +50,7 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
         // The count is taken before Skip/Take, so it covers every matching winner, not just this
         // page.
         var totalCount = await winners.CountAsync(cancellationToken);
-        var (page, pageCount) = request.As<IPageableRequest>().GetNormalizedValues();
+        var (page, pageCount) = request.GetNormalizedValues();
 
         // Page is zero-based here: page 2 with 30 per page skips 60 rows and takes the next 30.
         winners = winners
