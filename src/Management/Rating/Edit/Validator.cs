@@ -70,21 +70,21 @@ public class Validator : AbstractValidator<Command>
             .ForEach(x => x.Must(y => y.StartedAt < y.FinishedAt).WithMessage(Constants.ErrorCodes.InvalidValue));
     }
 
-    private async Task<bool> CheckRegularExpressionAsync(Command requst, PublisherBackendDbContext dbContext, CancellationToken ct)
+    private async Task<bool> CheckRegularExpressionAsync(Command request, PublisherBackendDbContext dbContext, CancellationToken ct)
     {
-        if (requst.EditData.CustomerIdentifier != null)
+        if (request.EditData.CustomerIdentifier != null)
         {
-            return RegularExpressionValidatorExtensions.IsValid(requst.EditData.RegexMask, requst.EditData.CustomerIdentifier.Value);
+            return RegularExpressionValidatorExtensions.IsValid(request.EditData.RegexMask, request.EditData.CustomerIdentifier.Value);
         }
         // The lookup is scoped to the publisher, so an id owned by another publisher fails the
         // mask check.
-        DbRating? dbRating = await dbContext.Ratings.FirstOrDefaultAsync(x => x.Id == requst.Id && x.PublisherId == requst.PublisherId, ct);
+        DbRating? dbRating = await dbContext.Ratings.FirstOrDefaultAsync(x => x.Id == request.Id && x.PublisherId == request.PublisherId, ct);
 
         if (dbRating == null)
         {
             return false;
         }
 
-        return RegularExpressionValidatorExtensions.IsValid(requst.EditData.RegexMask, dbRating.CustomerIdentifier);
+        return RegularExpressionValidatorExtensions.IsValid(request.EditData.RegexMask, dbRating.CustomerIdentifier);
     }    
 }

@@ -30,18 +30,17 @@ public sealed class CommandHandler : IRequestHandler<Command, Dto.Winner>
     {
         // Read without tracking and only to find the list; the winner is loaded again, tracked,
         // after any reordering.
-        var additionWinner = await _dbContext.Winners.NotDeleted().AsNoTracking()
+        var storedWinner = await _dbContext.Winners.NotDeleted().AsNoTracking()
             .Include(x => x.WinnersList).FirstOrDefaultAsync(
                 x => x.Id == request.WinnerId && x.PublisherId == request.PublisherId, cancellationToken);
 
-        var list = additionWinner?.WinnersList;
-        if (list == null)
+        var winnersList = storedWinner?.WinnersList;
+        if (winnersList == null)
         {
             // not found exception
             throw new Core.Exceptions.NotFoundException();
         }
 
-        var winnersList = list;
         // Only manually managed lists can be edited; any other list type is rejected as blocked.
         if (winnersList.Type != WinnerListType.Manual)
         {
