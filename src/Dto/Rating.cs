@@ -1,5 +1,4 @@
 using PublisherBackend.Storage.Models;
-using rating = PublisherBackend.Storage.Models;
 
 namespace PublisherBackend.CustomerRating.Dto;
 
@@ -34,7 +33,7 @@ public class Rating
 
     public List<Campaign> Campaigns { get; set; }
 
-    public Rating(rating::DbRating rating)
+    public Rating(DbRating rating)
     {
         Id = rating.Id;
         Name = rating.Name;

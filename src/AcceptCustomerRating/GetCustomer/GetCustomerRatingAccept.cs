@@ -22,7 +22,7 @@ public partial class QueryHandler : IRequestHandler<Query, CustomerRating>
 
     public QueryHandler(PublisherBackendDbContext dbContext)
     {
-        _dbContext = dbContext!;
+        _dbContext = dbContext;
     }
 
     /// <summary>

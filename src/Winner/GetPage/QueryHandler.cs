@@ -110,7 +110,7 @@ public class QueryHandler : IRequestHandler<Query, ResultElement<Dto.Winner>>
         }
 
 
-        var builtResult = new ResultElement<Dto.Winner>
+        return new ResultElement<Dto.Winner>
         {
             TotalCount = (uint)totalCount,
             CurrentWinner = winner,
@@ -118,7 +118,5 @@ public class QueryHandler : IRequestHandler<Query, ResultElement<Dto.Winner>>
                 .Select(x => new Dto.Winner(x, winnersList, customersInfos?.FirstOrDefault(i => i.CustomerId == x.CustomerId)?.FirstName))
                 .ToList()
         };
-            
-        return builtResult;
     }
 }
