@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using PublisherBackend.CustomerRating.Management.Rating.Extensions;
 using PublisherBackend.Storage.Models;
 
@@ -16,7 +15,7 @@ public class CustomerRating
         // Every match of the mask is replaced by the same number of asterisks, so the masked id
         // keeps its original length; for example, with mask \d{4}$, "79991234567" becomes
         // "7999123****". A null id stays null.
-        CustomerId = customerId is { } ? Regex.Replace(customerId, mask, m => new string('*', m.Length), RegexOptions.None, RegularExpressionValidatorExtensions.MatchTimeout) : customerId;
+        CustomerId = customerId?.Mask(mask);
         Range = customer.Range;
         Amount = customer.Amount;
     }
@@ -27,7 +26,7 @@ public class CustomerRating
     public CustomerRating(Guid ratingAcceptId, string customerId, long amount, string mask)
     {
         RatingAcceptId = ratingAcceptId;
-        CustomerId = customerId is { } ? Regex.Replace(customerId, mask, m => new string('*', m.Length), RegexOptions.None, RegularExpressionValidatorExtensions.MatchTimeout) : customerId;
+        CustomerId = customerId?.Mask(mask);
         Amount = amount;
     }
 

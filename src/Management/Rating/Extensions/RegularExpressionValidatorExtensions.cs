@@ -8,7 +8,14 @@ public static class RegularExpressionValidatorExtensions
     /// <summary>
     /// How long a mask may run on one value; a mask that takes longer fails.
     /// </summary>
-    public static readonly TimeSpan MatchTimeout = TimeSpan.FromSeconds(1);
+    private static readonly TimeSpan MatchTimeout = TimeSpan.FromSeconds(1);
+
+    /// <summary>
+    /// Replaces every match of the mask by as many asterisks, so the value keeps its length; a mask
+    /// that runs past the match timeout throws.
+    /// </summary>
+    public static string Mask(this string value, string regexMask)
+        => Regex.Replace(value, regexMask, m => new string('*', m.Length), RegexOptions.None, MatchTimeout);
 
     /// <summary>
     /// Runs the mask against a fixed sample for the identifier type; the mask passes only if
@@ -21,24 +28,9 @@ public static class RegularExpressionValidatorExtensions
             // Unknown identifier types give null and therefore fail.
             var result = customerIdentifier switch
             {
-                CustomerIdentifierType.Email => Regex.Replace(
-                    "mail@mail.ru",
-                    regexMask,
-                    m => new string('*', m.Length),
-                    RegexOptions.None,
-                    MatchTimeout),
-                CustomerIdentifierType.PhoneNumber => Regex.Replace(
-                    "9999999999",
-                    regexMask,
-                    m => new string('*', m.Length),
-                    RegexOptions.None,
-                    MatchTimeout),
-                CustomerIdentifierType.CustomerId => Regex.Replace(
-                    "11111111-1111-1111-1111-111111111111",
-                    regexMask,
-                    m => new string('*', m.Length),
-                    RegexOptions.None,
-                    MatchTimeout),
+                CustomerIdentifierType.Email => "mail@mail.ru".Mask(regexMask),
+                CustomerIdentifierType.PhoneNumber => "9999999999".Mask(regexMask),
+                CustomerIdentifierType.CustomerId => "11111111-1111-1111-1111-111111111111".Mask(regexMask),
                 _ => null
             };
 
