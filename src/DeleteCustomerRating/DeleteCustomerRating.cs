@@ -20,17 +20,18 @@ public class CommandHandler : AsyncRequestHandler<Command>
 
     protected override Task Handle(Command request, CancellationToken cancellationToken)
     {
-        var resolver = new SnakeCaseNamingStrategy();
-        // The column name is derived from the command property via snake case, so renaming
-        // RatingAcceptId also renames the column the delete targets.
-        var identifier = resolver.GetPropertyName(nameof(DeleteCustomerRating.Command.RatingAcceptId), false);
-        // The ids are joined into a quoted list; an empty list deletes nothing, since IN ('') is
-        // no uuid.
+        // With no ids there is nothing to delete; the joined list would give IN (''), which is no
+        // uuid.
         if (request.RatingAcceptId.Count == 0)
         {
             return Task.CompletedTask;
         }
 
+        var resolver = new SnakeCaseNamingStrategy();
+        // The column name is derived from the command property via snake case, so renaming
+        // RatingAcceptId also renames the column the delete targets.
+        var identifier = resolver.GetPropertyName(nameof(DeleteCustomerRating.Command.RatingAcceptId), false);
+        // The ids are joined into a quoted list.
         var customersIds = string.Join("','", request.RatingAcceptId);
         var query =
             $"DELETE FROM rating_accept_customers " +
